@@ -218,7 +218,7 @@ namespace MILELIA.Net
 		{
 			var buffer = GetBuffer(url, referer, method);
 			if (buffer == null) return false;
-			FileStream stream = new FileStream(fileName, FileMode.OpenOrCreate);
+			FileStream stream = new FileStream(fileName, FileMode.Create);
 			try
 			{
 				stream.Write(buffer, 0, buffer.Length);
@@ -435,9 +435,9 @@ namespace MILELIA.Net
 				// A charset in the page wins over the HTTP header's, and the header's wins over
 				// the system default.
 				String html = Encoding.Default.GetString(buffer);
-				// The charset value stops at a quote, slash or '>', so both charset="gbk" and
-				// content="text/html; charset=gbk" yield "gbk".
-				var ptn = "<meta[^>]*?charset\\s*=\\s*(?<charset>[^'\"/>]*)";
+				// An opening quote is skipped and the value stops at a quote, slash or '>', so both
+				// charset="gbk" and content="text/html; charset=gbk" yield "gbk".
+				var ptn = "<meta[^>]*?charset\\s*=\\s*['\"]?(?<charset>[^'\"/>]*)";
 				var match = Regex.Match(html, ptn, RegexOptions.IgnoreCase);
 				if (match.Success && match.Groups["charset"].Value.Trim() != "")
 				{
@@ -678,10 +678,15 @@ namespace MILELIA.Net
 		/// One shared client serves all lookups, so cookies carry over from one call to the next.
 		/// </summary>
 		static MILELIA.Net.IEHttpClient hc = new MILELIA.Net.IEHttpClient();
+		/// <summary>
+		/// The look-up addresses; a caller may point them at another server.
+		/// </summary>
+		public static string PosByIPUrl = "http://www.ip138.com/ips138.asp?ip=";
+		public static string LocalIPUrl = "http://city.ip138.com/ip2city.asp";
 		public static string GetPosByIP(string ip)
 		{
 			if (string.IsNullOrEmpty(ip)) return "";
-			var url = "http://www.ip138.com/ips138.asp?ip=" + ip;
+			var url = PosByIPUrl + ip;
 			var html = hc.Get(url);
 			if (html == null) return "";
 			var ptn = "<ul\\sclass=\"ul1\">[\\s\\S]*?</ul>";
@@ -714,7 +719,7 @@ namespace MILELIA.Net
 
 		public static string GetLocalIP()
 		{
-			var url = "http://city.ip138.com/ip2city.asp";
+			var url = LocalIPUrl;
 			var html =  hc.Get(url);
 			if (html != null)
 			{

@@ -320,7 +320,7 @@ namespace MILELIA.Net
         /// </summary>
         public Cookie CloneCookie(Cookie c)
         {
-            return new Cookie()
+            var clone = new Cookie()
             {
                 Comment = c.Comment,
                 CommentUri = c.CommentUri,
@@ -331,11 +331,14 @@ namespace MILELIA.Net
                 HttpOnly = c.HttpOnly,
                 Name = c.Name,
                 Path = c.Path,
-                Port = c.Port,
                 Secure = c.Secure,
                 Value = c.Value,
                 Version = c.Version
             };
+            // Setting Port at all, even to "", pins the copy to the port of the URI that Add
+            // makes up, so it is copied only when the cookie has one.
+            if (!string.IsNullOrEmpty(c.Port)) clone.Port = c.Port;
+            return clone;
         }
         /// <summary>
         /// Only adds cookies whose name has no value here yet, checked across all domains; existing
