@@ -18,7 +18,7 @@ public class NetTests
     static string Login()
     {
         TestServer.Map("/n/home", c => TestServer.Write(c, "home " + c.Request.HttpMethod + " " + c.Request.Headers["Cookie"]));
-        return TestServer.Map("/n/login", c =>
+        return TestServer.Map("/", c =>
         {
             c.Response.AppendHeader("Set-Cookie", "sid=abc; path=/");
             c.Response.StatusCode = 302;

@@ -356,7 +356,7 @@ namespace MILELIA.Net
 					{
 
 						var locationUrl = response.Headers["location"];
-						if (!locationUrl.ToLower().StartsWith("http")) locationUrl = request.RequestUri.ToString().Replace(request.RequestUri.PathAndQuery, "") + locationUrl;
+						if (!locationUrl.ToLower().StartsWith("http")) locationUrl = request.RequestUri.GetLeftPart(UriPartial.Authority) + locationUrl;
 						// The follow-up is always a GET with the original referer, so post data is
 						// not sent again. Encoding, Headers, LastAccessUrl and Status end up
 						// describing the last hop.
