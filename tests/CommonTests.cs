@@ -14,7 +14,7 @@ public class CommonTests
         Assert.False(Public.IsInt("١٢"));
         Assert.True(Public.IsChinese("a中", 1));
         Assert.False(Public.IsChinese("a中", 0));
-        Assert.Equal("%41%a%4e2d", Public.UrlEncodeAll("A\n中"));
+        Assert.Equal("%41%0a%e4%b8%ad", Public.UrlEncodeAll("A\n中"));
         Assert.Equal("a%20%u4E2D", Public.Escape("a 中"));
         Assert.Equal("中文", Public.Unescape(Public.Escape("中文")));
         Assert.Equal("5Lit5paH", Public.EncodeBase64("中文"));

@@ -22,11 +22,14 @@ public class CookieTests
         var copy = jar.Clone();
         jar.AddCookies("a=2", "a.com");
         Assert.Equal("1", copy.GetCookies("a"));
-        var parsed = HttpClientCookie.ParseCookies("a=9; e=b=c; f;", "b.com", new List<string> { "f" });
-        Assert.Equal("a=9; e=b", parsed.GetStringCookies());
+        var parsed = HttpClientCookie.ParseCookies("a=9; e=b=c; g=x,y; f;", "b.com", new List<string> { "f" });
+        Assert.Equal("a=9; e=b=c; g=x%2cy", parsed.GetStringCookies());
         copy.MergeCookies(parsed);
         Assert.Equal("1", copy.GetCookies("a"));
-        Assert.Equal("e=b", copy.GetRequestCookies().GetCookieHeader(new Uri("https://b.com/")));
+        Assert.Equal("e=b=c; g=x%2cy", copy.GetRequestCookies().GetCookieHeader(new Uri("https://b.com/")));
+        var many = new HttpClientCookie();
+        for (var i = 0; i < 25; i++) many.AddCookies("k" + i + "=" + i, "a.com");
+        Assert.Equal(25, many.GetRequestCookies().GetCookies(new Uri("http://a.com/")).Count);
     }
 
     [Fact]
@@ -43,5 +46,8 @@ public class CookieTests
         jar.AddResponseCookies("sid=9; domain=.a.com; path=/", u, "/", DateTime.Now);
         Assert.Equal("9", sid.Value);
         Assert.Equal(3, jar.Count);
+        Assert.Contains("sid=9", jar.GetRequestCookies().GetCookieHeader(u));
+        jar.AddResponseCookies("sid=; domain=.a.com; path=/; expires=Thu, 01 Jan 1970 00:00:00 GMT", u, "/", DateTime.Now);
+        Assert.DoesNotContain("sid", jar.GetRequestCookies().GetCookieHeader(u));
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Threading.Tasks;
 using Dorrinor.Net;
 using Xunit;
 
@@ -35,6 +36,8 @@ public class DorrinorNetTests
         Assert.Equal(0, hc.Cookie.Count);
         Assert.Equal(2, HttpClient.ParseCookies("a=1; b", "a.com").Count);
         Assert.Equal(1, HttpClient.ParseCookies("a=1; b", "a.com", new System.Collections.Generic.List<string> { "b" }).Count);
+        var parsed = HttpClient.ParseCookies("a=b=c; d=x,y;", "a.com");
+        Assert.Equal("a=b=c; d=x%2cy", parsed.GetCookieHeader(new Uri("http://a.com/")));
     }
 
     [Fact]
@@ -45,6 +48,10 @@ public class DorrinorNetTests
         var hc = new HttpClient();
         Assert.EndsWith(">中文", hc.GetHtml(meta));
         Assert.Equal("中文", hc.GetHtml(header));
+        var spaced = TestServer.Map("/d/spaced", c => TestServer.Write(c, Encoding.GetEncoding("gbk").GetBytes("<meta charset=gbk >中文"), "text/html; charset=utf-8"));
+        Assert.EndsWith(">中文", hc.GetHtml(spaced));
+        var unknown = TestServer.Map("/d/unknown", c => TestServer.Write(c, "<meta charset=\"no-such\">中文", "text/html; charset=utf-8"));
+        Assert.EndsWith(">中文", hc.GetHtml(unknown));
     }
 
     [Fact]
@@ -83,6 +90,9 @@ public class DorrinorNetTests
         Assert.Contains("POST a=b+c", html);
         Assert.Contains("sid=9 http://a.com/", html);
         Assert.Contains("\nGET", sh.GetHtml(url));
+        var get = Task.Run(() => new SocketHttp().GetHtml(url));
+        Assert.True(get.Wait(10000));
+        Assert.Contains("\nGET", get.Result);
     }
 
     [Fact]

@@ -8,6 +8,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using MILELIA.Net;
 using Xunit;
@@ -93,6 +94,14 @@ public class NetTests
         hc.GetExceptionHtml = true;
         Assert.Equal("missing", hc.Get(missing));
         Assert.Equal(HttpStatusCode.NotFound, hc.Status);
+        var hop = TestServer.Map("/n/hop", c =>
+        {
+            var n = int.Parse(c.Request.QueryString["n"]);
+            if (n > 60) TestServer.Write(c, "end");
+            else { c.Response.StatusCode = 302; c.Response.RedirectLocation = "/n/hop?n=" + (n + 1); }
+        });
+        Assert.Null(hc.Get(hop + "?n=0"));
+        Assert.NotEmpty(hc.LastError);
         hc.AllowAutoRedirect = false;
         Assert.Equal("", hc.Get(Login()));
         Assert.Equal("/n/home", hc.Headers["Location"]);
@@ -124,6 +133,10 @@ public class NetTests
         Assert.Equal("deflate 中文", hc.Get(deflate));
         Assert.Equal("<meta charset=\"utf-8\">hello 中文", hc.Get(meta));
         Assert.Equal("中文", hc.Get(header));
+        var spaced = TestServer.Map("/n/spaced", c => TestServer.Write(c, "<meta charset=utf-8 >中文", "text/html"));
+        Assert.Equal("<meta charset=utf-8 >中文", hc.Get(spaced));
+        var unknown = TestServer.Map("/n/unknown", c => TestServer.Write(c, "<meta charset=\"no-such\">中文", "text/html; charset=utf-8"));
+        Assert.Equal("<meta charset=\"no-such\">中文", hc.Get(unknown));
     }
 
     [Fact]
@@ -151,6 +164,10 @@ public class NetTests
         Assert.Equal(png.ToArray(), new IEHttpClient().ShowNetImage(pb, url, null, HttpMethod.GET, out width, out height));
         Assert.Equal(new Size(2, 3), new Size(width, height));
         Assert.Equal(new Size(2, 3), pb.Image.Size);
+        var page = TestServer.Map("/n/page", c => TestServer.Write(c, "not an image"));
+        var shown = Task.Run(() => new IEHttpClient().ShowNetImage(pb, page, null, HttpMethod.GET));
+        Assert.True(shown.Wait(10000));
+        Assert.Null(shown.Result);
         form.Invoke(new MethodInvoker(form.Close));
     }
 

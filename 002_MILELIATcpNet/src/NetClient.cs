@@ -82,11 +82,11 @@ namespace MILELIA.TcpNet
 
         #region  私有方法
         /// <summary>
-        /// 尝试关闭线程对象
+        /// 尝试关闭线程对象（接收线程自己调用Close时不中止自己，以便连接能被关闭）
         /// </summary>
         private void StopThread()
         {
-            if (thread != null && thread.IsAlive)
+            if (thread != null && thread.IsAlive && thread != Thread.CurrentThread)
             {
                 try
                 {
@@ -118,11 +118,11 @@ namespace MILELIA.TcpNet
         public void Close()
         {
             StopThread();
-            if (client != null && client.Connected)
+            if (client != null)
             {
                 try
                 {
-                    client.GetStream().Close();
+                    if (client.Connected) client.GetStream().Close();
                     client.Close();
                 }
                 catch
@@ -188,6 +188,8 @@ namespace MILELIA.TcpNet
         {
             this.StopThread();
             Encoding utf8 = Encoding.UTF8;
+            //解码器保留跨两次读取被截断的多字节字符
+            Decoder decoder = utf8.GetDecoder();
             int len = 4096;
             thread = new Thread(delegate()
             {
@@ -207,7 +209,7 @@ namespace MILELIA.TcpNet
                             {
                                 ms.Write(data, 0, read);
                             }
-                            if (read < len)
+                            if (!recv.DataAvailable)
                             {
                                 break;
                             }
@@ -216,8 +218,10 @@ namespace MILELIA.TcpNet
                         if (ms.Length > 0)
                         {
                             //将缓冲区内容解码
-                            string text = utf8.GetString(ms.ToArray());
-                            if (this.OnReceiveText != null)
+                            byte[] bytes = ms.ToArray();
+                            char[] chars = new char[decoder.GetCharCount(bytes, 0, bytes.Length)];
+                            string text = new string(chars, 0, decoder.GetChars(bytes, 0, bytes.Length, chars, 0));
+                            if (text.Length > 0 && this.OnReceiveText != null)
                             {
                                 this.OnReceiveText(this, new ReceiveTextEventArgs(this,text));
                             }

@@ -101,7 +101,9 @@ namespace MILELIA.TcpNet
         /// <remarks>该方法无需对象直接调用（类静态方法）。</remarks>
         public static IPAddress GetLocalIP()
         {
-            IPAddress ret = Dns.GetHostEntry(Dns.GetHostName()).AddressList[0];
+            //优先取IPv4地址，没有时才取第一个地址
+            IPAddress[] list = Dns.GetHostEntry(Dns.GetHostName()).AddressList;
+            IPAddress ret = Array.Find(list, ip => ip.AddressFamily == AddressFamily.InterNetwork) ?? list[0];
             return ret;
         }
 

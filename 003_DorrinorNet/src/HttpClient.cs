@@ -158,8 +158,8 @@ namespace Dorrinor.Net
         }
 
         /// <summary>
-        /// Splits on ';' then '=', so a value that itself contains '=' is cut at the first one:
-        /// "a=b=c" becomes a cookie "a" with value "b". Keys in expKeyList are skipped.
+        /// Splits on ';' then on the first '=', so "a=b=c" becomes a cookie "a" with value "b=c".
+        /// Keys in expKeyList are skipped.
         /// </summary>
         public static CookieContainer ParseCookies(string cookies, string domain, List<string> expKeyList = null)
         {
@@ -168,10 +168,14 @@ namespace Dorrinor.Net
             var cookieRows = cookies.Split(';');
             foreach (var cr in cookieRows)
             {
-                var kv = cr.Split('=');
-                // A segment with no '=' gives a cookie with an empty value; the Cookie constructor
-                // throws on an empty name, as produced by a trailing ';'.
-                Cookie cookie = new Cookie(kv[0].Trim(), kv.Length > 1 ? kv[1].Trim() : "");
+                var kv = cr.Split(new char[] { '=' }, 2);
+                // A segment with no '=' gives a cookie with an empty value; an empty segment, as
+                // produced by a trailing ';', is skipped.
+                if (kv[0].Trim() == "") continue;
+                string value = kv.Length > 1 ? kv[1].Trim() : "";
+                // The container rejects commas in a value, so such values are URL-encoded.
+                if (value.Contains(",")) value = HttpUtility.UrlEncode(value);
+                Cookie cookie = new Cookie(kv[0].Trim(), value);
                 cookie.Domain = domain;
 
                 if (expKeyList != null && expKeyList.Contains(kv[0].Trim()))
@@ -274,6 +278,7 @@ namespace Dorrinor.Net
         /// <returns></returns>
         public byte[] GetBuffer(string url, string referer, bool isPost, ref string encoding)
         {
+            HttpWebResponse response = null;
             try
             {
 
@@ -329,14 +334,20 @@ namespace Dorrinor.Net
                         byte[] bPost = System.Text.ASCIIEncoding.ASCII.GetBytes(postData);
                         request.ContentLength = bPost.Length;
                         Stream s = request.GetRequestStream();
-                        s.Write(bPost, 0, bPost.Length);
-                        s.Close();
+                        try
+                        {
+                            s.Write(bPost, 0, bPost.Length);
+                        }
+                        finally
+                        {
+                            s.Close();
+                        }
                     }
 
                 }
                 else request.Method = "GET";
 
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                response = (HttpWebResponse)request.GetResponse();
 
                 // Only a single "gzip" or "deflate" value is decompressed; anything else,
                 // including "" when the header is absent, is read as is.
@@ -397,6 +408,11 @@ namespace Dorrinor.Net
             catch (Exception e)
             {
                 LastError = e.Message;
+                // The response, or the one an error status comes with, is closed so that its
+                // connection goes back to the pool.
+                WebException we = e as WebException;
+                if (we != null && we.Response != null) we.Response.Close();
+                if (response != null) response.Close();
                 return null;
             }
         }
@@ -423,15 +439,16 @@ namespace Dorrinor.Net
                 // from <meta charset="gb2312">.
                 string pattern = @"<meta[^>]*?charset\s*=\s*['|""]?(?<charset>[^'""/>]*)";
                 Match mc = Regex.Match(html, pattern, RegexOptions.IgnoreCase);
-                if (mc.Success && mc.Groups["charset"].Value != "")
+                if (mc.Success && mc.Groups["charset"].Value.Trim() != "")
                 {
-                    // Encoding.GetEncoding throws on an unknown name; that exception is not caught
-                    // here.
-                    codeType = Encoding.GetEncoding(mc.Groups["charset"].Value);
+                    // An unknown name leaves codeType null, so the response's charset is used.
+                    try { codeType = Encoding.GetEncoding(mc.Groups["charset"].Value.Trim()); }
+                    catch (ArgumentException) { }
                 }
-                else
+                if (codeType == null)
                 {
-                    codeType = Encoding.GetEncoding(encoding);
+                    // Without a charset in the response the system default is used.
+                    codeType = string.IsNullOrEmpty(encoding) ? Encoding.Default : Encoding.GetEncoding(encoding);
                 }
             }
 

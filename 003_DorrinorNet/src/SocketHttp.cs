@@ -92,8 +92,8 @@ namespace Dorrinor.Net
 
 
         /// <summary>
-        /// Builds the whole request text by hand; headers are written in the order Host, custom
-        /// headers, Referer, Cookie, then the body headers.
+        /// Builds the whole request text by hand; headers are written in the order Host, Connection,
+        /// custom headers, Referer, Cookie, then the body headers.
         /// </summary>
         private byte[] GetSendBytes(string url, string referer = null, bool isPost = false ,Encoding postEncodType=null)
         {
@@ -110,6 +110,12 @@ namespace Dorrinor.Net
                 sb.Append(":").Append(uri.Port);
             }
             sb.AppendLine();
+            // GetHtml reads until the server closes the connection, so it is asked to close after
+            // the reply unless the caller set a Connection header.
+            if (!headers.ContainsKey("Connection"))
+            {
+                sb.AppendLine("Connection: close");
+            }
             string tmpHeaders=GetHeaders();
             if (!string.IsNullOrEmpty(tmpHeaders))
             {
@@ -181,6 +187,7 @@ namespace Dorrinor.Net
             }
             catch
             {
+                s.Close();
                 return false;
             }
 
@@ -202,6 +209,7 @@ namespace Dorrinor.Net
             }
             catch
             {
+                s.Close();
                 return false;
             }
         }
@@ -242,6 +250,7 @@ namespace Dorrinor.Net
             }
             catch
             {
+                s.Close();
                 return null;
             }
 
@@ -277,6 +286,7 @@ namespace Dorrinor.Net
             }
             catch
             {
+                s.Close();
                 return null;
             }
         }        

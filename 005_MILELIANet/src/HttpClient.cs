@@ -230,7 +230,7 @@ namespace MILELIA.Net
 			}
 		}
 
-		protected virtual byte[] GetBuffer(String url, String referer, HttpMethod method, ref String encoding)
+		protected virtual byte[] GetBuffer(String url, String referer, HttpMethod method, ref String encoding, int redirects = 0)
 		{
 			HttpWebResponse response = null;
 			HttpWebRequest request = null;
@@ -240,7 +240,7 @@ namespace MILELIA.Net
 			byte[] data = null;
 			try
 			{
-				if (url.EndsWith(".")) { url += "20%"; }
+				if (url.EndsWith(".")) { url += "%20"; }
 				request = (HttpWebRequest)WebRequest.Create(url);
 
 				// The handler runs first. Referer, Proxy, Timeout, AllowAutoRedirect and
@@ -351,16 +351,18 @@ namespace MILELIA.Net
 					}
 
 					// Any response carrying a Location header is followed, whatever its status
-					// code, until a response without one arrives.
+					// code, until a response without one arrives; past the request's
+					// MaximumAutomaticRedirections (50) the call fails with LastError set.
 					if (AllowAutoRedirect && response.Headers["location"] != null)
 					{
+						if (redirects >= request.MaximumAutomaticRedirections) throw new WebException("Too many automatic redirections were attempted.");
 
 						var locationUrl = response.Headers["location"];
 						if (!locationUrl.ToLower().StartsWith("http")) locationUrl = request.RequestUri.GetLeftPart(UriPartial.Authority) + locationUrl;
 						// The follow-up is always a GET with the original referer, so post data is
 						// not sent again. Encoding, Headers, LastAccessUrl and Status end up
 						// describing the last hop.
-						return GetBuffer(locationUrl, referer, HttpMethod.GET, ref encoding);
+						return GetBuffer(locationUrl, referer, HttpMethod.GET, ref encoding, redirects + 1);
 					}
 
 					buffer = ms.ToArray();
@@ -387,8 +389,8 @@ namespace MILELIA.Net
 		}
 		public virtual byte[] ShowNetImage(PictureBox pb, String url, String referer, HttpMethod method,out int width, out int height)
 		{
-			// This loops until a download both succeeds and decodes as an image, with no retry
-			// limit.
+			// This retries the download until it succeeds, with no retry limit; a reply that is
+			// not an image, or a picture box that cannot take it, gives null and LastError.
 			byte[] buffer = null;
 			while (true)
 			{
@@ -403,7 +405,8 @@ namespace MILELIA.Net
 					MethodInvoker setImage = null;
 					MemoryStream ms = new MemoryStream(buffer);
 					Bitmap bmp = new Bitmap(ms);
-					Image myimage = Image.FromHbitmap(bmp.GetHbitmap());
+					Image myimage = new Bitmap(bmp);
+					bmp.Dispose();
 					width = myimage.Width;
 					height = myimage.Height;
 					// Invoke runs the assignment on pb's UI thread and blocks until it is done, so
@@ -411,9 +414,10 @@ namespace MILELIA.Net
 					if (pb != null) pb.Invoke(setImage = delegate() { pb.Image = myimage; });
 					break;
 				}
-				catch
+				catch (Exception ex)
 				{
-					continue;
+					LastError = ex.Message;
+					return null;
 				}
 			}
 			return buffer;
@@ -441,13 +445,15 @@ namespace MILELIA.Net
 				var match = Regex.Match(html, ptn, RegexOptions.IgnoreCase);
 				if (match.Success && match.Groups["charset"].Value.Trim() != "")
 				{
-					encoding = Encoding.GetEncoding(match.Groups["charset"].Value);
+					// An unknown name leaves encoding null, so the header's charset is used.
+					try { encoding = Encoding.GetEncoding(match.Groups["charset"].Value.Trim()); }
+					catch (ArgumentException) { }
 				}
-				else if (!string.IsNullOrEmpty(contentEncoding))
+				if (encoding == null && !string.IsNullOrEmpty(contentEncoding))
 				{
 					encoding = Encoding.GetEncoding(contentEncoding);
 				}
-				else
+				else if (encoding == null)
 				{// 如果没有指定编码,使用系统默认编码 
 					encoding = Encoding.Default;
 				}

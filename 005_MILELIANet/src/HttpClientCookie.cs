@@ -142,7 +142,8 @@ namespace MILELIA.Net
         /// </summary>
         public CookieContainer GetRequestCookies()
         {
-            CookieContainer cookies = new CookieContainer();
+            // The copy keeps this container's limits, so no cookie is evicted from it.
+            CookieContainer cookies = new CookieContainer(Capacity, PerDomainCapacity, MaxCookieSize);
             List<Cookie> cs = GetAllCookies();
             foreach (Cookie c in cs)
             {
@@ -269,12 +270,15 @@ namespace MILELIA.Net
                             ck.Path = defaultPath;
                         //如果cookie域名已存在，那么更新;如果不存在直接添加
                         Cookie orgCookie = GetSameCookie(ck);
-                        // An existing cookie only has its value replaced; its expiry and other
-                        // fields are kept.
+                        // An existing cookie has its value replaced, and its expiry too when one is
+                        // sent, so a past date deletes it; its other fields are kept.
                         if (orgCookie == null)
                             Add(u, ck);
                         else
+                        {
                             orgCookie.Value = ck.Value;
+                            if (hasExpires) orgCookie.Expires = ck.Expires;
+                        }
                     }
                 }
             }
@@ -289,13 +293,16 @@ namespace MILELIA.Net
             string[] ckeys = cookies.Split(';');
             foreach (string kv in ckeys)
             {
-                // This split is on every '=', so a value like "a=b=c" keeps only "b"; AddCookies
-                // keeps the whole remainder.
-                string[] kvs = kv.Split('=');
+                // Splits on the first '=' only, as AddCookies does, so "a=b=c" keeps "b=c".
+                string[] kvs = kv.Split(new char[] { '=' }, 2);
                 // Blank segments such as the one after a trailing ';' are skipped.
                 if (string.IsNullOrEmpty(kvs[0].Trim()))
                     continue;
-                Cookie cookie = new Cookie(kvs[0].Trim(), kvs.Length > 1 ? kvs[1].Trim() : "");
+                string value = kvs.Length > 1 ? kvs[1].Trim() : "";
+                // Commas are URL-encoded, as in AddCookies, since the base container rejects them.
+                if (value.Contains(","))
+                    value = HttpUtility.UrlEncode(value);
+                Cookie cookie = new Cookie(kvs[0].Trim(), value);
                 cookie.Domain = domain;
                 if (expKeyList != null && expKeyList.Contains(kvs[0].Trim()))
                 {

@@ -1,6 +1,7 @@
 using System.Windows.Forms;
 using System;
 using System.Threading;
+using System.Runtime.CompilerServices;
 using MILELIA.TypeContainer;
 
 namespace MILELIA.Net{
@@ -72,6 +73,8 @@ namespace MILELIA.Net{
 		/// 四百错误不需要重复请求
 		/// </summary>
 		/// <returns>The server time.</returns>
+		// One call at a time, so ShowTime and Countdown on one instance never see a half-loaded offset.
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		public DateTime GetServerTime() {
 			// The server is queried on first use and after each reload interval; otherwise the
 			// stored offset from the local clock is used.

@@ -53,12 +53,11 @@ namespace MILELIA.Common
         {
 
             StringBuilder sb = new StringBuilder();
-            foreach (char c in str)
+            foreach (byte c in Encoding.UTF8.GetBytes(str))
             {
-                // Every char is encoded, letters included, as lowercase hex of its UTF-16 value
-                // with no padding. For example 'A' becomes "%41", a newline becomes "%a" and
-                // U+4E2D becomes "%4e2d".
-                sb.Append("%" + Convert.ToString((int)c, 16));
+                // Every UTF-8 byte is encoded, letters included, as two lowercase hex digits. For
+                // example 'A' becomes "%41", a newline becomes "%0a" and U+4E2D becomes "%e4%b8%ad".
+                sb.Append("%" + c.ToString("x2"));
             }
             return sb.ToString();
         }
