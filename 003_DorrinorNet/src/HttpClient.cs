@@ -81,9 +81,9 @@ namespace Dorrinor.Net
         /// </summary>
         public Encoding PostEncoding
         {
-            get { return postEnconding; }
+            get { return postEncoding; }
 
-            set { postEnconding = value; }
+            set { postEncoding = value; }
         }
 
         public int TimeOut
@@ -125,7 +125,7 @@ namespace Dorrinor.Net
         /// post参数
         /// </summary>
         protected List<KV> postArgs;
-        private Encoding postEnconding = Encoding.UTF8;
+        private Encoding postEncoding = Encoding.UTF8;
         protected int timeOut = 30;
         protected string accept = "*/*";
 

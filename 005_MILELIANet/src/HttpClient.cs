@@ -83,7 +83,7 @@ namespace MILELIA.Net
 		public String LastAccessUrl { get; set; }
 
 
-		private Encoding postEnconding = Encoding.UTF8;
+		private Encoding postEncoding = Encoding.UTF8;
 
 		public Dictionary<String, String> postDataList = null;
 
@@ -111,8 +111,8 @@ namespace MILELIA.Net
 
 		public Encoding PostEncoding
 		{
-			get { return postEnconding; }
-			set { postEnconding = value; }
+			get { return postEncoding; }
+			set { postEncoding = value; }
 		}
 
 		public int TimeOut
@@ -322,12 +322,12 @@ namespace MILELIA.Net
 					encoding = response.CharacterSet;
 					var BUFFER_SIZE = 1024;
 					MemoryStream ms = new MemoryStream(BUFFER_SIZE);
-					byte[] data2 = new byte[BUFFER_SIZE];
+					byte[] block = new byte[BUFFER_SIZE];
 					while (true)
 					{
-						int size = stream.Read(data2, 0, BUFFER_SIZE);
+						int size = stream.Read(block, 0, BUFFER_SIZE);
 						if (size == 0) { break; }
-						ms.Write(data2, 0, size);
+						ms.Write(block, 0, size);
 					}
 
 					stream.Close();
@@ -699,8 +699,8 @@ namespace MILELIA.Net
 			var match = System.Text.RegularExpressions.Regex.Match(html, ptn);
 			if (!match.Success) return "";
 			ptn = "<li>(?<val>[^<]*)</li>";
-			var match1 = System.Text.RegularExpressions.Regex.Matches(match.Value, ptn);
-			foreach (System.Text.RegularExpressions.Match m in match1)
+			var matches = System.Text.RegularExpressions.Regex.Matches(match.Value, ptn);
+			foreach (System.Text.RegularExpressions.Match m in matches)
 			{
 				// Items are split on the full-width colon '：'. The first item whose part after it
 				// is non-empty wins; "<li>X：Y</li>" returns "Y".

@@ -75,13 +75,13 @@ namespace MILELIA.Net
             Hashtable table = (Hashtable)typeof(CookieContainer).InvokeMember("m_domainTable", System.Reflection.BindingFlags.NonPublic |
                  System.Reflection.BindingFlags.GetField | System.Reflection.BindingFlags.Instance, null, this, new object[] { });
 
-            foreach (var key in table.Values)
+            foreach (var pathList in table.Values)
             {
                 // Each domain entry keeps its cookies by path in a private sorted list, also read
                 // by reflection.
-                var lstCookieCol = (System.Collections.SortedList)key.GetType().InvokeMember("m_list", System.Reflection.BindingFlags.NonPublic
+                var lstCookieCol = (System.Collections.SortedList)pathList.GetType().InvokeMember("m_list", System.Reflection.BindingFlags.NonPublic
                  | System.Reflection.BindingFlags.GetField
-                 | System.Reflection.BindingFlags.Instance, null, key, new object[] { });
+                 | System.Reflection.BindingFlags.Instance, null, pathList, new object[] { });
                 foreach (CookieCollection colCookies in lstCookieCol.Values)
                     foreach (Cookie c in colCookies)
                         lstCookies.Add(c);
