@@ -103,8 +103,7 @@ namespace MILELIA.TcpNet
         {
             //优先取IPv4地址，没有时才取第一个地址
             IPAddress[] list = Dns.GetHostEntry(Dns.GetHostName()).AddressList;
-            IPAddress ret = Array.Find(list, ip => ip.AddressFamily == AddressFamily.InterNetwork) ?? list[0];
-            return ret;
+            return Array.Find(list, ip => ip.AddressFamily == AddressFamily.InterNetwork) ?? list[0];
         }
 
 

@@ -139,9 +139,8 @@ namespace Dorrinor.Net
                 // The length is taken from the ASCII bytes of the escaped body; since that body is
                 // pure ASCII, the UTF-8 bytes written later have the same count.
                 byte[] postBytes = Encoding.ASCII.GetBytes(post_data ?? "");
-                int lengthValue = postBytes.Length;
                 sb.AppendLine("Content-Type: application/x-www-form-urlencoded");
-                sb.AppendFormat("Content-Length: {0}", lengthValue).AppendLine().AppendLine();
+                sb.AppendFormat("Content-Length: {0}", postBytes.Length).AppendLine().AppendLine();
                 sb.Append(post_data);
             }
             else

@@ -402,7 +402,6 @@ namespace MILELIA.Net
 				}
 				try
 				{
-					MethodInvoker setImage = null;
 					MemoryStream ms = new MemoryStream(buffer);
 					Bitmap bmp = new Bitmap(ms);
 					Image myimage = new Bitmap(bmp);
@@ -411,7 +410,7 @@ namespace MILELIA.Net
 					height = myimage.Height;
 					// Invoke runs the assignment on pb's UI thread and blocks until it is done, so
 					// pb's handle must already exist.
-					if (pb != null) pb.Invoke(setImage = delegate() { pb.Image = myimage; });
+					if (pb != null) pb.Invoke(new MethodInvoker(delegate() { pb.Image = myimage; }));
 					break;
 				}
 				catch (Exception ex)
@@ -466,8 +465,7 @@ namespace MILELIA.Net
 		public byte[] GetBuffer(String url, String referer, HttpMethod method)
 		{
 			String encoding=null;
-			var buffer = GetBuffer(url, referer, method, ref encoding);
-			return buffer;
+			return GetBuffer(url, referer, method, ref encoding);
 		}
 		/// <summary> 
 		/// 得到URL的HEAD 
@@ -725,8 +723,7 @@ namespace MILELIA.Net
 
 		public static string GetLocalIP()
 		{
-			var url = LocalIPUrl;
-			var html =  hc.Get(url);
+			var html =  hc.Get(LocalIPUrl);
 			if (html != null)
 			{
 				var ptn = "\\[(?<ip>[^\\]]+)\\]";

@@ -147,8 +147,7 @@ namespace MILELIA.Net
             List<Cookie> cs = GetAllCookies();
             foreach (Cookie c in cs)
             {
-                var cloneCookie = CloneCookie(c);
-                cookies.Add(cloneCookie);
+                cookies.Add(CloneCookie(c));
             }
             return cookies;
         }
@@ -358,8 +357,7 @@ namespace MILELIA.Net
             {
                 if (string.IsNullOrEmpty(GetCookies(c.Name)))
                 {
-                    Cookie c1 = CloneCookie(c);
-                    Add(c1);
+                    Add(CloneCookie(c));
                 }
             }
         }

@@ -79,7 +79,6 @@ namespace MILELIA.Net{
 			// The server is queried on first use and after each reload interval; otherwise the
 			// stored offset from the local clock is used.
 			if(!timeIsLoad||(reloadSeconds>0&&(DateTime.Now-preLoadTime).TotalSeconds>=reloadSeconds)){
-				string url="http://"+this.Domain+"/123.123";
 				DateTime serverTime=this.GetServerTimeNoCache();
 				timeIsLoad=true;
 				// Offset in seconds between server and local clock, e.g. server 12:00:05 against
